@@ -45,7 +45,7 @@ namespace Minevan
             IPAddress localAddress = IPAddress.Parse(localInt);
 
 
-            IPEndPoint ip = new IPEndPoint(localAddress, port);
+            IPEndPoint ip = new IPEndPoint(IPAddress.Any, port);
 
             uda.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             uda.ExclusiveAddressUse = false;
@@ -65,7 +65,7 @@ namespace Minevan
             }
             else
             {
-                uda.JoinMulticastGroup(multicastaddress);
+                uda.JoinMulticastGroup(multicastaddress, localAddress);
             }
 
             Console.WriteLine("Listening this will never quit so you will need to ctrl-c it");
