@@ -39,18 +39,18 @@ namespace Minevan
             }
             
 
-            UdpClient uda = new UdpClient();
-            uda.ExclusiveAddressUse = false;
+            UdpClient udpClient = new UdpClient();
+            udpClient.ExclusiveAddressUse = false;
 
             IPAddress localAddress = IPAddress.Parse(localInt);
 
 
             IPEndPoint ip = new IPEndPoint(IPAddress.Any, port);
 
-            uda.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            uda.ExclusiveAddressUse = false;
+            udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            udpClient.ExclusiveAddressUse = false;
 
-            uda.Client.Bind(ip);
+            udpClient.Client.Bind(ip);
 
             IPAddress multicastaddress = IPAddress.Parse(group);
             if (!String.IsNullOrEmpty(ssmSource))
@@ -60,12 +60,12 @@ namespace Minevan
                 optionValue.AddRange(multicastaddress.GetAddressBytes());
                 optionValue.AddRange(ssm.GetAddressBytes());
                 optionValue.AddRange(localAddress.GetAddressBytes());
-                uda.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddSourceMembership, optionValue.ToArray());
+                udpClient.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddSourceMembership, optionValue.ToArray());
 
             }
             else
             {
-                uda.JoinMulticastGroup(multicastaddress, localAddress);
+                udpClient.JoinMulticastGroup(multicastaddress, localAddress);
             }
 
             Console.WriteLine("Listening this will never quit so you will need to ctrl-c it");
@@ -75,7 +75,7 @@ namespace Minevan
 
                 var remoteEp = ip;
 
-                byte[] data = uda.Receive(ref remoteEp);
+                byte[] data = udpClient.Receive(ref remoteEp);
                 string text = Encoding.Unicode.GetString(data);
 
                 Console.WriteLine(text.Substring(0, Math.Min(40, text.Length)));
