@@ -45,12 +45,12 @@ namespace Minevan
             IPAddress localAddress = IPAddress.Parse(localInt);
 
 
-            IPEndPoint ip = new IPEndPoint(IPAddress.Any, port);
+            IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, port);
 
             udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             udpClient.ExclusiveAddressUse = false;
 
-            udpClient.Client.Bind(ip);
+            udpClient.Client.Bind(localEndPoint);
 
             IPAddress multicastaddress = IPAddress.Parse(group);
             if (!String.IsNullOrEmpty(ssmSource))
@@ -73,7 +73,7 @@ namespace Minevan
             while (true)
             {
 
-                var remoteEp = ip;
+                var remoteEp = localEndPoint;
 
                 byte[] data = udpClient.Receive(ref remoteEp);
                 string text = Encoding.Unicode.GetString(data);
