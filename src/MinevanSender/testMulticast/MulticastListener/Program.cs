@@ -48,7 +48,6 @@ namespace Minevan
             IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, port);
 
             udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            udpClient.ExclusiveAddressUse = false;
 
             udpClient.Client.Bind(localEndPoint);
 
